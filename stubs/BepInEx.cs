@@ -155,8 +155,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, description);
-            var text = held[section][key];
-            if (text != null) entry.Text = text;
+            TakeHeld(entry);
             entries.Add(entry);
             if (SaveOnConfigSet) Save();
             return entry;
@@ -166,11 +165,14 @@ namespace BepInEx.Configuration
         public void Reload()
         {
             held = parser.ReadFile(ConfigFilePath);
-            foreach (var entry in entries)
-            {
-                var text = held[entry.Definition.Section][entry.Definition.Key];
-                if (text != null) entry.Text = text;
-            }
+            foreach (var entry in entries) TakeHeld(entry);
+        }
+
+        /// <summary>Gives the entry the value the file holds for it, if it holds one.</summary>
+        void TakeHeld(ConfigEntryBase entry)
+        {
+            var text = held[entry.Definition.Section][entry.Definition.Key];
+            if (text != null) entry.Text = text;
         }
 
         public void Save()

@@ -1,6 +1,6 @@
 // Stand-in for the game's own classes, which no registry here serves: each with its static Instance
-// and the fields the plugin reads, made by GameStart and set by the stand-in game (stubs/Game). SaveStateController writes
-// a small save file, holding the city and the player, on a background task.
+// and the fields the plugin reads, made by GameStart and set by the stand-in game (stubs/Game).
+// SaveStateController writes a small save file, holding the city and the player, on a background task.
 using System;
 using System.IO;
 using UnityEngine;

@@ -30,11 +30,11 @@ foreach (var type in Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "S
 
 var yaw = 0.0;
 string line;
-while ((line = Console.ReadLine()) != null)
+while ((line = Console.ReadLine()?.Trim()) != null)
 {
-    var words = line.Trim().Split(' ', 2);
+    var words = line.Split(' ', 2);
     var rest = words.Length > 1 ? words[1].Trim() : "";
-    if (Console.IsInputRedirected) Console.WriteLine("> " + line.Trim());
+    if (Console.IsInputRedirected) Console.WriteLine("> " + line);
     try
     {
         switch (words[0])
@@ -120,7 +120,7 @@ while ((line = Console.ReadLine()) != null)
     }
     catch (Exception e) when (e is FormatException or IndexOutOfRangeException)
     {
-        Console.WriteLine($"'{line.Trim()}': {e.Message}");
+        Console.WriteLine($"'{line}': {e.Message}");
     }
 }
 
