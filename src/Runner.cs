@@ -586,8 +586,9 @@ public sealed class Runner : MonoBehaviour
             {
                 var target = Path.Combine(dir, Path.GetFileNameWithoutExtension(f.Name) + ".sodb");
                 if (File.Exists(target)) continue;
+                var from = f.Name;
                 f.MoveTo(target);
-                Plugin.L.LogInfo($"[AUTOSAVE] renamed '{f.Name}' to .sodb so it shows in Load Game");
+                Plugin.L.LogInfo($"[AUTOSAVE] renamed '{from}' to .sodb so it shows in Load Game");
             }
         }
         catch (Exception e)

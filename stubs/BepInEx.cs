@@ -94,7 +94,9 @@ namespace BepInEx.Configuration
         public ConfigDefinition Definition { get; }
         public string Description { get; }
 
-        /// <summary>The value as the file holds it; setting it sets Value.</summary>
+        protected static readonly ManualLogSource Log = new("BepInEx");
+
+        /// <summary>The value as the file holds it; setting it sets Value, or keeps it with a warning when the text does not read as its type.</summary>
         internal abstract string Text { get; set; }
     }
 
@@ -119,7 +121,21 @@ namespace BepInEx.Configuration
         internal override string Text
         {
             get => Convert.ToString(value, CultureInfo.InvariantCulture);
-            set => Value = (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
+            set
+            {
+                T read;
+                try
+                {
+                    read = (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
+                }
+                catch (Exception e)
+                {
+                    Log.LogWarning($"{Definition.Section}/{Definition.Key}: '{value}' is not a {typeof(T).Name}, kept {Text} ({e.Message})");
+                    return;
+                }
+
+                Value = read;
+            }
         }
     }
 
@@ -140,6 +156,7 @@ namespace BepInEx.Configuration
         public ConfigFile(string configPath)
         {
             parser.Parser.Configuration.CommentString = "#";
+            parser.Parser.Configuration.SkipInvalidLines = true; // as BepInEx skips a line that is not a section, comment or key = value
             ConfigFilePath = configPath;
             held = File.Exists(configPath) ? parser.ReadFile(configPath) : new IniData();
             held.Configuration.CommentString = "#";

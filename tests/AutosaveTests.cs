@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -91,7 +92,7 @@ public class AutosaveTests
     static void Wait(double seconds)
     {
         for (var i = 0; i < seconds * 4; i++) Frame(0.25f);
-        for (var i = 0; i < 1000 && Count("saving '") > Count("[SAVETIME]") + Count("failed after"); i++) Frame(0.01f);
+        for (var i = 0; i < 1000 && Count("saving '") > Count("[SAVETIME]") + Count("failed after") + Count("giving up"); i++) Frame(0.01f);
     }
 
     static void Frame(float dt)
@@ -174,6 +175,9 @@ public class AutosaveTests
         Assert.Single(Files(SaveDir));
         SessionData.Instance.play = false; // paused on the case board still counts
         InterfaceController.Instance.desktopMode = true;
+        Wait(61);
+        Assert.Equal(2, Files(SaveDir).Length);
+        Plugin.OnCaseBoard.Value = false; // then the board is paused time
         Wait(61);
         Assert.Equal(2, Files(SaveDir).Length);
     }
@@ -280,17 +284,19 @@ public class AutosaveTests
         Walk(2);
         Wait(61);
         Assert.Equal(new[] { "Autosave 1 (Ann Lee, Town).sodb", "Autosave 2 (Ann Lee, Town).sodb", "Hand.sodb" }, Files(SaveDir));
+        Assert.Contains("[AUTOSAVE] renamed 'Hand.sodbb' to .sodb so it shows in Load Game", Log);
         Assert.Equal(new[] { "Autosave 1 (Ann Lee, Town).sod" }, Files(OldDir));
     }
 
     [Fact]
-    public void A_failed_save_is_reported_and_rotates_nothing()
+    public void A_failed_or_stuck_save_is_reported_and_rotates_nothing_and_autosaving_goes_on()
     {
         Plugin.Slots.Value = 2;
         Put(SaveDir, "Autosave 1 (Town).sod", 30);
         Put(SaveDir, "Autosave 2 (Town).sod", 20);
         Put(SaveDir, "Autosave 3 (Town).sod", 10);
-        Directory.CreateDirectory(Path.Combine(SaveDir, "Autosave 1 (Ann Lee, Town).sod")); // the write cannot make the file
+        var next = Path.Combine(SaveDir, "Autosave 1 (Ann Lee, Town).sod");
+        Directory.CreateDirectory(next); // the write cannot make the file
         NewCase("Town");
         Walk(2);
         Wait(61);
@@ -298,6 +304,19 @@ public class AutosaveTests
         Assert.Contains("[game message] Autosave failed, see the log.", Log);
         Assert.Equal(3, Files(SaveDir).Length);
         Assert.False(Directory.Exists(OldDir));
+        Directory.Delete(next);
+        Process.Start("mkfifo", new[] { next }).WaitForExit(); // the write waits for a reader
+        File.SetLastWriteTimeUtc(next, DateTime.UtcNow.AddDays(-40)); // the oldest, so its slot is taken next
+        Walk(2);
+        Wait(61);
+        Wait(120);
+        Assert.Contains("[Warning:Autosave] [AUTOSAVE] save still not finished after 2 minutes, giving up waiting", Log);
+        Assert.False(Directory.Exists(OldDir));
+        Plugin.Slots.Value = 5; // so that the next slot is not the pipe's
+        Walk(2);
+        Wait(61);
+        Assert.Contains("Autosave 4 (Ann Lee, Town).sod", Files(SaveDir));
+        using (var pipe = File.OpenRead(next)) pipe.CopyTo(Stream.Null); // lets the stuck write finish
     }
 
     [Fact]
