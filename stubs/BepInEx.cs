@@ -130,7 +130,7 @@ namespace BepInEx.Configuration
                 }
                 catch (Exception e)
                 {
-                    Log.LogWarning($"{Definition.Section}/{Definition.Key}: '{value}' is not a {typeof(T).Name}, kept {Text} ({e.Message})");
+                    Log.LogWarning($"{Definition.Section}/{Definition.Key}: '{value}' is not a valid {typeof(T).Name}, kept {Text} ({e.Message})");
                     return;
                 }
 
