@@ -9,6 +9,7 @@
  * does nothing but watch.
  */
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -322,9 +323,9 @@ public sealed class Runner : MonoBehaviour
     /// failure is logged and returns whatever was gathered, possibly nothing, so rotation then sees
     /// no autosaves.
     /// </summary>
-    static System.Collections.Generic.List<(FileInfo file, string name, int slot)> AllAutosaves(string dir, string word)
+    static List<(FileInfo file, string name, int slot)> AllAutosaves(string dir, string word)
     {
-        var list = new System.Collections.Generic.List<(FileInfo file, string name, int slot)>();
+        var list = new List<(FileInfo file, string name, int slot)>();
         try
         {
             foreach (var f in new DirectoryInfo(dir).GetFiles())
@@ -620,7 +621,7 @@ public sealed class Runner : MonoBehaviour
         // 1 is reused. cycle holds fewer numbers than slots, so a free one always exists and First
         // cannot fail.
         var cycle = all.Skip(Math.Max(0, all.Count - (slots - 1))).ToList(); // the newest ones, whose slots are not reused next
-        var used = new System.Collections.Generic.HashSet<int>(cycle.Select(x => x.slot));
+        var used = new HashSet<int>(cycle.Select(x => x.slot));
         var digit = Enumerable.Range(1, slots).First(i => !used.Contains(i));
         string who = "";
         try
