@@ -452,9 +452,9 @@ public sealed class Runner : MonoBehaviour
         // deleted first because File.Move does not overwrite.
         try
         {
-            var qdir = Path.Combine(dir, OldFolder);
-            Directory.CreateDirectory(qdir);
-            var dest = Path.Combine(qdir, Path.GetFileName(file));
+            var oldDir = Path.Combine(dir, OldFolder);
+            Directory.CreateDirectory(oldDir);
+            var dest = Path.Combine(oldDir, Path.GetFileName(file));
             if (File.Exists(dest)) File.Delete(dest); // a file of this name is already waiting there
             File.Move(file, dest);
             return true;
@@ -489,14 +489,14 @@ public sealed class Runner : MonoBehaviour
     // keeps only the newest backups in the Old autosaves folder
     static void TrimOld(string dir)
     {
-        var qdir = Path.Combine(dir, OldFolder);
-        if (!Directory.Exists(qdir))
+        var oldDir = Path.Combine(dir, OldFolder);
+        if (!Directory.Exists(oldDir))
             return;
         try
         {
             // Files are ranked newest first, and every one after the first OldKeep is deleted:
             // with 13 backups, the three oldest go.
-            foreach (var f in new DirectoryInfo(qdir).GetFiles().Where(f => Exts.Contains(f.Extension.ToLowerInvariant()))
+            foreach (var f in new DirectoryInfo(oldDir).GetFiles().Where(f => Exts.Contains(f.Extension.ToLowerInvariant()))
                          .OrderByDescending(f => f.LastWriteTimeUtc).ToList().Skip(OldKeep))
             {
                 var name = Path.GetFileNameWithoutExtension(f.Name);
@@ -513,11 +513,11 @@ public sealed class Runner : MonoBehaviour
 
                 // A .sod and a .sodb of the same name share one store, so it is removed only once
                 // neither remains.
-                var m = Path.Combine(qdir, name + "_mod_savestore");
-                if (Directory.Exists(m) && FileOf(qdir, name) == null)
+                var store = Path.Combine(oldDir, name + "_mod_savestore");
+                if (Directory.Exists(store) && FileOf(oldDir, name) == null)
                     try
                     {
-                        Directory.Delete(m, true);
+                        Directory.Delete(store, true);
                     }
                     catch (Exception e)
                     {
@@ -622,7 +622,7 @@ public sealed class Runner : MonoBehaviour
         // cannot fail.
         var cycle = all.Skip(Math.Max(0, all.Count - (slots - 1))).ToList(); // the newest ones, whose slots are not reused next
         var used = new HashSet<int>(cycle.Select(x => x.slot));
-        var digit = Enumerable.Range(1, slots).First(i => !used.Contains(i));
+        var slot = Enumerable.Range(1, slots).First(i => !used.Contains(i));
         string who = "";
         try
         {
@@ -637,10 +637,10 @@ public sealed class Runner : MonoBehaviour
         // The form "Autosave 1 (player, Town)" also matches RxOld, so it is still found and
         // rotated as an autosave, and StripAutosave never takes it as a base name.
         var name = baseName.Length > 0
-            ? $"{baseName} ({word} {digit}, {city})"
+            ? $"{baseName} ({word} {slot}, {city})"
             : who.Length > 0
-                ? $"{word} {digit} ({who}, {city})"
-                : $"{word} {digit} ({city})";
+                ? $"{word} {slot} ({who}, {city})"
+                : $"{word} {slot} ({city})";
         // The game's call gets the .sod path, while to, with the chosen extension, decides
         // overwriting and is measured after the save.
         var path = Path.Combine(dir, name + ".sod");
