@@ -497,7 +497,7 @@ public sealed class Runner : MonoBehaviour
             // Files are ranked newest first, and every one after the first OldKeep is deleted:
             // with 13 backups, the three oldest go.
             foreach (var f in new DirectoryInfo(oldDir).GetFiles().Where(f => Exts.Contains(f.Extension.ToLowerInvariant()))
-                         .OrderByDescending(f => f.LastWriteTimeUtc).ToList().Skip(OldKeep))
+                         .OrderByDescending(f => f.LastWriteTimeUtc).Skip(OldKeep))
             {
                 var name = Path.GetFileNameWithoutExtension(f.Name);
                 try
